@@ -69,7 +69,9 @@ namespace ZalteRen.Tests
             Assert.False(File.Exists(target + ".backup"));
             Assert.False(File.Exists(target + ".incoming"));
             Assert.Contains("2.0.0.0 --post-update-cleanup", File.ReadAllText(Path.Combine(app, "started.log")));
-            Assert.Contains("升级完成", File.ReadAllText(LogPath(app, DateTime.Now)));
+            var log = File.ReadAllText(LogPath(app, DateTime.Now));
+            Assert.Contains("已具有管理员权限", log);
+            Assert.Contains("升级完成", log);
         }
 
         [Fact]
