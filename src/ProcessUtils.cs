@@ -37,10 +37,32 @@ namespace ZalteRen
             }
         }
 
+        /// <summary>
+        /// 按进程是否存在判断，而不是按能否读到可执行路径：
+        /// 位数不同或无权访问时路径读不到，但进程仍在运行。
+        /// </summary>
         public static bool IsRunning(int pid)
         {
-            string path;
-            return TryGetProcessPath(pid, out path);
+            if (pid <= 0)
+            {
+                return false;
+            }
+
+            try
+            {
+                using (var process = Process.GetProcessById(pid))
+                {
+                    return !process.HasExited;
+                }
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+            catch (Exception)
+            {
+                return true;
+            }
         }
 
         /// <summary>
@@ -78,10 +100,12 @@ namespace ZalteRen
                 string currentPath;
                 if (!TryGetProcessPath(pid, out currentPath))
                 {
-                    return true;
+                    if (!IsRunning(pid))
+                    {
+                        return true;
+                    }
                 }
-
-                if (!IsSamePath(currentPath, expectedPath))
+                else if (!IsSamePath(currentPath, expectedPath))
                 {
                     throw new InvalidOperationException(
                         string.Format(
