@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace ZalteRen.Tests
@@ -11,7 +12,14 @@ namespace ZalteRen.Tests
         private static Process StartSleep(string targetPath, int seconds)
         {
             File.Copy("/bin/sleep", targetPath);
-            return Process.Start(new ProcessStartInfo(targetPath, seconds.ToString()) { UseShellExecute = false });
+            var process = Process.Start(new ProcessStartInfo(targetPath, seconds.ToString()) { UseShellExecute = false });
+            // Mono 先 fork 再 exec：exec 之前子进程的路径仍是 mono-sgen
+            string path;
+            for (var i = 0; i < 100 && !(ProcessUtils.TryGetProcessPath(process.Id, out path) && path == targetPath); i++)
+            {
+                Thread.Sleep(10);
+            }
+            return process;
         }
 
         [Fact]
