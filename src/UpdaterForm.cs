@@ -105,7 +105,7 @@ namespace ZalteRen
                     UpdateStatus("当前版本已不低于待升级版本，无需替换", 100);
                     // The target is restarted even when nothing was replaced; self-cleanup is
                     // scheduled only if that restart succeeded.
-                    if (RestartTarget("--post-update-cleanup"))
+                    if (RestartTarget(ProcessUtils.PostUpdateCleanupArgument))
                     {
                         SelfCleanup.Schedule(System.Windows.Forms.Application.ExecutablePath);
                     }
@@ -139,7 +139,7 @@ namespace ZalteRen
                 // Success means the new process was still running after StartVerifyMilliseconds
                 // (2.5 s); an immediate exit counts as failure.
                 var startOk = await Task.Run(() => ProcessUtils.TryStartAndVerify(
-                    options.TargetPath, StartVerifyMilliseconds, "--post-update-cleanup"));
+                    options.TargetPath, StartVerifyMilliseconds, ProcessUtils.PostUpdateCleanupArgument));
                 if (!startOk)
                 {
                     UpdaterLogger.Error("新版本启动后立即退出，开始回滚", null);
