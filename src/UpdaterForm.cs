@@ -107,7 +107,7 @@ namespace ZalteRen
                     // scheduled only if that restart succeeded.
                     if (RestartTarget(ProcessUtils.PostUpdateCleanupArgument))
                     {
-                        SelfCleanup.Schedule(System.Windows.Forms.Application.ExecutablePath);
+                        SelfCleanup.Schedule(Application.ExecutablePath);
                     }
                     await CloseAfterDelayAsync();
                     return;
@@ -155,7 +155,7 @@ namespace ZalteRen
                 // The backup is dropped only after the new version is confirmed running, since
                 // rollback depends on it.
                 ProgramReplacer.TryDeleteBackup(options.TargetPath);
-                SelfCleanup.Schedule(System.Windows.Forms.Application.ExecutablePath);
+                SelfCleanup.Schedule(Application.ExecutablePath);
                 UpdateStatus("升级完成", 100);
                 UpdaterLogger.Info("升级完成，新版本已启动");
                 await CloseAfterDelayAsync();
