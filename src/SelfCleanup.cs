@@ -33,8 +33,8 @@ namespace ZalteRen
                     return false;
                 }
 
-                var logDirectory = Path.GetDirectoryName(updateDirectory);
-                var instanceDirectory = string.IsNullOrEmpty(logDirectory) ? null : Path.GetDirectoryName(logDirectory);
+                var parentDirectory = Path.GetDirectoryName(updateDirectory);
+                var grandparentDirectory = string.IsNullOrEmpty(parentDirectory) ? null : Path.GetDirectoryName(parentDirectory);
                 string renamedPath;
                 try
                 {
@@ -47,7 +47,7 @@ namespace ZalteRen
                     return false;
                 }
 
-                var script = BuildScript(renamedPath, updateDirectory, logDirectory, instanceDirectory);
+                var script = BuildScript(renamedPath, updateDirectory, parentDirectory, grandparentDirectory);
                 var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
                 var powershellPath = ResolvePowerShellPath();
 
@@ -69,19 +69,19 @@ namespace ZalteRen
             }
         }
 
-        private static string BuildScript(string deleteTarget, string contentDirectory, string instanceDirectory, string updaterRoot)
+        private static string BuildScript(string deleteTarget, string updateDirectory, string parentDirectory, string grandparentDirectory)
         {
             var builder = new StringBuilder();
             builder.Append("$target = ").Append(ToPowerShellLiteral(deleteTarget)).AppendLine(";");
-            builder.Append("$directories = @(").Append(ToPowerShellLiteral(contentDirectory));
-            if (!string.IsNullOrEmpty(instanceDirectory))
+            builder.Append("$directories = @(").Append(ToPowerShellLiteral(updateDirectory));
+            if (!string.IsNullOrEmpty(parentDirectory))
             {
-                builder.Append(", ").Append(ToPowerShellLiteral(instanceDirectory));
+                builder.Append(", ").Append(ToPowerShellLiteral(parentDirectory));
             }
 
-            if (!string.IsNullOrEmpty(updaterRoot))
+            if (!string.IsNullOrEmpty(grandparentDirectory))
             {
-                builder.Append(", ").Append(ToPowerShellLiteral(updaterRoot));
+                builder.Append(", ").Append(ToPowerShellLiteral(grandparentDirectory));
             }
 
             builder.AppendLine(");");
