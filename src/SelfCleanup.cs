@@ -111,10 +111,10 @@ namespace ZalteRen
             var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
             if (!string.IsNullOrEmpty(system))
             {
-                var portable = Path.Combine(system, "WindowsPowerShell\\v1.0\\powershell.exe");
-                if (File.Exists(portable))
+                var windowsPowerShellPath = Path.Combine(system, "WindowsPowerShell\\v1.0\\powershell.exe");
+                if (File.Exists(windowsPowerShellPath))
                 {
-                    return portable;
+                    return windowsPowerShellPath;
                 }
             }
 
