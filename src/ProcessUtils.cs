@@ -77,9 +77,7 @@ namespace ZalteRen
                 return false;
             }
 
-            var normalizedLeft = Normalize(left);
-            var normalizedRight = Normalize(right);
-            return string.Equals(normalizedLeft, normalizedRight, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Normalize(left), Normalize(right), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
